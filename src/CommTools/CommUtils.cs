@@ -425,7 +425,7 @@ namespace CommTools
 
             // Removes only a leading drive letter and colon. "C:\Temp" becomes "\Temp". UNC paths
             // are returned unchanged.
-            var result = Regex.Replace(fullPath, @"^[a-zA-Z]" + Path.VolumeSeparatorChar, "");
+            var result = Regex.Replace(fullPath, @"^[a-zA-Z]:", "");
             return result;
         }
 
