@@ -254,7 +254,7 @@ namespace CommTools
 
         public void Rem(string comment)
         {
-            _scriptList.Add(comment);
+            _scriptList.Add("rem " + comment);
         }
 
         /// <summary>
