@@ -15,5 +15,23 @@ namespace CommTools.Tests
             Directory.CreateDirectory(path);
             return path;
         }
+
+        /// <summary>
+        /// The repository's stubs/ folder, found above the test assembly.
+        /// </summary>
+        public static string Stubs
+        {
+            get
+            {
+                for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
+                {
+                    if (Directory.Exists(Path.Combine(dir.FullName, "stubs")))
+                    {
+                        return Path.Combine(dir.FullName, "stubs");
+                    }
+                }
+                throw new DirectoryNotFoundException("stubs/ not found above the test assembly.");
+            }
+        }
     }
 }
