@@ -5,8 +5,8 @@
  * SHELL_STANDIN that user32's stand-in shell holds: desktop (also when unset), startmenu,
  * metroapp or none.
  */
-#include <stdlib.h>
 #include <string.h>
+#include "shellmode.h"
 
 #define S_OK 0
 #define E_NOINTERFACE ((int)0x80004002)
@@ -38,12 +38,6 @@ struct AppVisibility
 {
     const AppVisibilityVtbl *vtbl;
 };
-
-static int IsMode(const char *mode)
-{
-    const char *current = getenv("SHELL_STANDIN");
-    return strcmp(current == NULL || *current == '\0' ? "desktop" : current, mode) == 0;
-}
 
 static int QueryInterface(AppVisibility *self, const GUID *iid, void **object)
 {

@@ -7,6 +7,7 @@
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
+#include "shellmode.h"
 
 #define TRAY_WINDOW ((void *)0x10010)
 #define FOREGROUND_WINDOW ((void *)0x10020)
@@ -17,12 +18,6 @@
 #define SC_TASKLIST 0xF130
 
 static int metroAppLeaving = 0;
-
-static int IsMode(const char *mode)
-{
-    const char *current = getenv("SHELL_STANDIN");
-    return strcmp(current == NULL || *current == '\0' ? "desktop" : current, mode) == 0;
-}
 
 void *FindWindow(const char *className, const char *windowName)
 {
