@@ -251,19 +251,19 @@ namespace CommTools
                 logMessage = logMessage.Substring(0, (int)_maxLogLength);
             }
 
-            LogReturnCode retCode = RollingFile();
-            if (retCode != LogReturnCode.Success)
-            {
-                return retCode;
-            }
-
-            // Only the write is locked; rotation above and the date update below run outside the
-            // lock.
+            // Rotation, the write and the date update are locked together, so no thread writes to a
+            // writer that another thread is closing.
             lock (_locker)
             {
+                LogReturnCode retCode = RollingFile();
+                if (retCode != LogReturnCode.Success)
+                {
+                    return retCode;
+                }
+
                 _fileWriterObject.WriteLine(logMessage);
+                _lastLogDate = DateTime.Now;
             }
-            _lastLogDate = DateTime.Now;
             return LogReturnCode.Success;
         }
 
@@ -397,12 +397,11 @@ namespace CommTools
                 return LogReturnCode.FileNotExist;
             }
 
-            // Read before the switch, so a missing current file throws here, outside the try
-            // below.
-            long length = new FileInfo(_filePath).Length;
-
             try
             {
+                // Read inside the try, so a missing current file returns IOError.
+                long length = new FileInfo(_filePath).Length;
+
                 switch (_logType)
                 {
                     // LogDaily and LogFileSize keep a single file: the old one is deleted once its
@@ -544,7 +543,10 @@ namespace CommTools
                 return LogReturnCode.IOError;
             }
 
-            _logFileList.Add(_filePath);
+            if (!_logFileList.Contains(_filePath))
+            {
+                _logFileList.Add(_filePath);
+            }
             return LogReturnCode.Success;
         }
     }

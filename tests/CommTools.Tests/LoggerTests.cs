@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Xunit;
@@ -40,6 +41,55 @@ namespace CommTools.Tests
             Assert.NotEqual(LogReturnCode.Success, LanrizoLogger.LogFatal("nothing"));
             Assert.False(Directory.Exists(folder));
             LanrizoLogger.UnInitialize();
+        }
+
+        [Fact]
+        public void Log_ReturnsIOErrorWhenTheFileIsDeleted()
+        {
+            LanrizoLogger.Initialize(Path.Combine(TestPaths.NewFolder(), "app.log"));
+            File.Delete(LanrizoLogger.FilePath);
+            Assert.Equal(LogReturnCode.IOError, LanrizoLogger.LogInfo("lost"));
+            LanrizoLogger.UnInitialize();
+        }
+
+        [Fact]
+        public void Log_StartsNewFilesSafelyFromManyThreads()
+        {
+            string folder = TestPaths.NewFolder();
+            LanrizoLogger.SetParameter(1000, 100);
+            LanrizoLogger.Initialize(Path.Combine(folder, "app.log"), LogLevel.Debug, LogType.LogFileSizeRolling, true, false);
+            int failures = 0;
+            var threads = new Thread[8];
+            for (int t = 0; t < threads.Length; t++)
+            {
+                threads[t] = new Thread(() =>
+                {
+                    for (int i = 0; i < 100; i++)
+                    {
+                        try
+                        {
+                            if (LanrizoLogger.LogInfo("line") != LogReturnCode.Success)
+                            {
+                                Interlocked.Increment(ref failures);
+                            }
+                        }
+                        catch (Exception)
+                        {
+                            Interlocked.Increment(ref failures);
+                        }
+                    }
+                });
+                threads[t].Start();
+            }
+            foreach (Thread thread in threads)
+            {
+                thread.Join();
+            }
+            LanrizoLogger.UnInitialize();
+            LanrizoLogger.SetParameter(10, 1048576);
+
+            Assert.Equal(0, failures);
+            Assert.Equal(800, Directory.GetFiles(folder).Sum(file => File.ReadAllLines(file).Length));
         }
 
         [Theory]
