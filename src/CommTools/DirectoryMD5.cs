@@ -86,6 +86,7 @@ namespace CommTools
                     retFilepathAndMd5List.Add(tmpFilepathAndMd5);
                 }
             }
+            reader.Close();
 
             string errorMessage = string.Empty;
             int errorCount = 1;
@@ -96,8 +97,8 @@ namespace CommTools
                 if (!string.IsNullOrEmpty(filepathAndMd5.MD5))
                 {
                     // Case-insensitive compare, so manifests with upper- or lower-case hex both
-                    // match.
-                    if (CommUtils.ComputeMD5Hash(filepathAndMd5.Filepath).ToUpper() != filepathAndMd5.MD5.ToUpper())
+                    // match; a missing file gives null and is reported.
+                    if (CommUtils.ComputeMD5Hash(filepathAndMd5.Filepath)?.ToUpper() != filepathAndMd5.MD5.ToUpper())
                     {
                         errorMessage += "[" + errorCount++ + "]\r\n";
                         errorMessage += "Filename=\"" + filepathAndMd5.Filepath.Substring(directoryPath.Length + 1) + "\"\r\n";

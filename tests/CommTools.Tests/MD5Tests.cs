@@ -34,6 +34,12 @@ namespace CommTools.Tests
             string log = File.ReadAllText(folder + ".MD5.log");
             Assert.Contains("b.txt", log);
             Assert.DoesNotContain("a.txt", log);
+
+            // The manifest can be written again after a check, and a deleted file fails it.
+            DirectoryMD5.Create(folder);
+            File.Delete(Path.Combine(folder, "a.txt"));
+            Assert.False(DirectoryMD5.Check(folder));
+            Assert.Contains("a.txt", File.ReadAllText(folder + ".MD5.log"));
         }
 
         [Fact]
