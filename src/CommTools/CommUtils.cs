@@ -376,7 +376,7 @@ namespace CommTools
 
         public static string GetDateTime()
         {
-            return String.Format("{0:yyyy-MM-dd hh:mm:ss}", DateTime.Now);
+            return String.Format("{0:yyyy-MM-dd HH:mm:ss}", DateTime.Now);
         }
 
         /// <summary>
@@ -386,7 +386,7 @@ namespace CommTools
         public static string GetFileVersion(string fullPath, bool formatted=true)
         {
             var versionInfo = FileVersionInfo.GetVersionInfo(fullPath).ProductVersion;
-            if (!formatted)
+            if (!formatted || versionInfo == null)
             {
                 return versionInfo;
             }
