@@ -431,44 +431,44 @@ namespace CommTools
 
         public void DeleteDisk(bool overriding, bool noerr)
         {
-            string strExtra = "delete disk";
+            string deleteCommand = "delete disk";
             if (overriding)
             {
-                strExtra += " override";
+                deleteCommand += " override";
             }
             if (noerr)
             {
-                strExtra += " noerr";
+                deleteCommand += " noerr";
             }
-            _scriptList.Add(strExtra);
+            _scriptList.Add(deleteCommand);
         }
 
         public void DeletePartition(bool overriding, bool noerr)
         {
-            string strExtra = "delete partition";
+            string deleteCommand = "delete partition";
             if (overriding)
             {
-                strExtra += " override";
+                deleteCommand += " override";
             }
             if (noerr)
             {
-                strExtra += " noerr";
+                deleteCommand += " noerr";
             }
-            _scriptList.Add(strExtra);
+            _scriptList.Add(deleteCommand);
         }
 
         public void DeleteVolume(bool overriding, bool noerr)
         {
-            string strExtra = "delete volume";
+            string deleteCommand = "delete volume";
             if (overriding)
             {
-                strExtra += " override";
+                deleteCommand += " override";
             }
             if (noerr)
             {
-                strExtra += " noerr";
+                deleteCommand += " noerr";
             }
-            _scriptList.Add(strExtra);
+            _scriptList.Add(deleteCommand);
         }
 
         public void DetailDisk()
@@ -494,27 +494,27 @@ namespace CommTools
         public bool Run(string fileName, bool deleteAfterRun)
         {
             LanrizoLogger.Log(LogLevel.Trace, "Run DiskPart (fileName=" + fileName + ")");
-            string dpXmlFile;
+            string scriptFile;
             try
             {
                 // The script goes to the temp folder with a random part, e.g.
                 // "init_ab12cd34.xyz.log". If building that path throws, fileName itself is used
                 // as the script path.
-                dpXmlFile = Path.Combine(Path.GetTempPath(), fileName + "_" + System.IO.Path.GetFileName(Path.GetRandomFileName()) + ".log");
-                LanrizoLogger.Log(LogLevel.Info, "FilePath=" + dpXmlFile);
+                scriptFile = Path.Combine(Path.GetTempPath(), fileName + "_" + Path.GetRandomFileName() + ".log");
+                LanrizoLogger.Log(LogLevel.Info, "FilePath=" + scriptFile);
             }
             catch
             {
-                dpXmlFile = fileName;
+                scriptFile = fileName;
             }
 
             try
             {
-                using (StreamWriter sw = new StreamWriter(dpXmlFile))
+                using (StreamWriter sw = new StreamWriter(scriptFile))
                 {
-                    foreach (string cmmand in _scriptList)
+                    foreach (string command in _scriptList)
                     {
-                        sw.WriteLine(cmmand);
+                        sw.WriteLine(command);
                     }
 
                     sw.Close();
@@ -522,7 +522,7 @@ namespace CommTools
 
                 // Success means diskpart exited with 0. Any exception while writing or running the
                 // script returns false.
-                int retCode = CommUtils.RunProcess("Diskpart", "/s \"" + dpXmlFile + "\"");
+                int retCode = CommUtils.RunProcess("Diskpart", "/s \"" + scriptFile + "\"");
                 LanrizoLogger.Log(LogLevel.Info, "Diskpart RetCode=" + retCode);
 
                 if (deleteAfterRun)
@@ -531,7 +531,7 @@ namespace CommTools
                     // code.
                     try
                     {
-                        File.Delete(dpXmlFile);
+                        File.Delete(scriptFile);
                     }
                     catch
                     {
@@ -541,7 +541,7 @@ namespace CommTools
             }
             catch
             {
-                LanrizoLogger.Log(LogLevel.Error, "Failed to run dism with script '" + dpXmlFile + "'.");
+                LanrizoLogger.Log(LogLevel.Error, "Failed to run dism with script '" + scriptFile + "'.");
                 return false;
             }
         }
