@@ -367,8 +367,8 @@ namespace CommTools
 
             // Send command
             uint IOCTL_STORAGE_EJECT_MEDIA = 0x002D4808;
-            uint retValue = 0;
-            Win32Api.DeviceIoControl(handle, IOCTL_STORAGE_EJECT_MEDIA, IntPtr.Zero, 0, IntPtr.Zero, 0, out retValue, IntPtr.Zero);
+            uint bytesReturned = 0;
+            Win32Api.DeviceIoControl(handle, IOCTL_STORAGE_EJECT_MEDIA, IntPtr.Zero, 0, IntPtr.Zero, 0, out bytesReturned, IntPtr.Zero);
 
             // Close handle
             Win32Api.CloseHandle(handle);
@@ -385,14 +385,13 @@ namespace CommTools
         /// </summary>
         public static string GetFileVersion(string fullPath, bool formatted=true)
         {
-            var versionInfo = FileVersionInfo.GetVersionInfo(fullPath).ProductVersion;
-            if (!formatted || versionInfo == null)
+            var productVersion = FileVersionInfo.GetVersionInfo(fullPath).ProductVersion;
+            if (!formatted || productVersion == null)
             {
-                return versionInfo;
+                return productVersion;
             }
 
-            var versionComponent = String.Join(", ", versionInfo.Split(new[] { '.',' ',',' }));
-            return versionComponent;
+            return String.Join(", ", productVersion.Split(new[] { '.',' ',',' }));
         }
 
         /// <summary>
@@ -450,9 +449,9 @@ namespace CommTools
         {
             List<string> result = new List<string>();
             // Takes the first character of each root, so "C:\" counts as C.
-            string[] taken = DriveInfo.GetDrives().Select((DriveInfo item) => item.Name.Substring(0, 1)).ToArray<string>();
+            string[] taken = DriveInfo.GetDrives().Select(item => item.Name.Substring(0, 1)).ToArray();
             // Walks A to Z and returns the free letters with a colon, for example "D:".
-            for (int i = Convert.ToInt16('A'); i <= Convert.ToInt16('Z'); i++)
+            for (int i = 'A'; i <= 'Z'; i++)
             {
                 if (!taken.Contains(Convert.ToChar(i).ToString(), StringComparer.OrdinalIgnoreCase))
                 {
