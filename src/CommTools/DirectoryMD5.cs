@@ -63,34 +63,34 @@ namespace CommTools
                 return false;
             }
 
-            List<FilepathAndMd5> retFilepathAndMd5List = new List<FilepathAndMd5>();
+            List<FilepathAndMd5> filepathAndMd5List = new List<FilepathAndMd5>();
             StreamReader reader = new StreamReader(md5Path);
-            string tmpString = string.Empty;
+            string line = string.Empty;
 
-            while ((tmpString = reader.ReadLine()) != null)
+            while ((line = reader.ReadLine()) != null)
             {
                 // A header is a line that starts with '[' and ends with ']'. The next two lines
                 // are read as Filename and MD5 without checking their keys.
-                if (tmpString.IndexOf('[') == 0 && tmpString.IndexOf(']') == tmpString.Length - 1)
+                if (line.IndexOf('[') == 0 && line.IndexOf(']') == line.Length - 1)
                 {
                     FilepathAndMd5 tmpFilepathAndMd5 = new FilepathAndMd5();
-                    tmpString = reader.ReadLine();
-                    tmpString = tmpString.Substring(tmpString.IndexOf('=') + 1);
+                    line = reader.ReadLine();
+                    line = line.Substring(line.IndexOf('=') + 1);
                     // Strips the surrounding quotes written by Create before joining with the
                     // folder.
-                    tmpFilepathAndMd5.Filepath = Path.Combine(directoryPath, tmpString.Substring(1, tmpString.Length - 2));
+                    tmpFilepathAndMd5.Filepath = Path.Combine(directoryPath, line.Substring(1, line.Length - 2));
 
-                    tmpString = reader.ReadLine();
-                    tmpFilepathAndMd5.MD5 = tmpString.Substring(tmpString.IndexOf('=') + 1);
+                    line = reader.ReadLine();
+                    tmpFilepathAndMd5.MD5 = line.Substring(line.IndexOf('=') + 1);
 
-                    retFilepathAndMd5List.Add(tmpFilepathAndMd5);
+                    filepathAndMd5List.Add(tmpFilepathAndMd5);
                 }
             }
             reader.Close();
 
             string errorMessage = string.Empty;
             int errorCount = 1;
-            foreach (FilepathAndMd5 filepathAndMd5 in retFilepathAndMd5List)
+            foreach (FilepathAndMd5 filepathAndMd5 in filepathAndMd5List)
             {
                 // Entries with an empty hash are skipped. Files present on disk but absent from
                 // the manifest are never reported.
