@@ -114,7 +114,7 @@ namespace CommTools
             }
 
             // With logging off, no folder is created and no file is opened; Log then returns
-            // FileNotExist because the writer stays null.
+            // NotInitialized because _isInitialized stays false.
             if (_logLevel == LogLevel.Off)
             {
                 return LogReturnCode.Success;
